@@ -266,7 +266,7 @@ namespace Nornenor.AltTester.Server {
         public string trace;
     }
 
-    public class CommandResponse {
+    public class CommandResponse : Message {
         public string messageId;
         public string driverId;
         public string commandName;

@@ -335,7 +335,7 @@ namespace Nornenor.AltTester.Server {
                 // Closes with these codes happen before OnConnect registered the driver, so there
                 // is no app to free and nothing to unregister.
                 if (e.Code != CloseStatusCodes.NoAppConnected && e.Code != CloseStatusCodes.MultipleDriverTryingToConnect &&
-                    e.Code != CloseStatusCodes.MaxNoOfConnectionsDriversExceeded &&
+                    e.Code != CloseStatusCodes.MaxNoOfConnectionsDriversExceeded && e.Code != CloseStatusCodes.MaxNoOfCLIDriversExceeded &&
                     e.Code != CloseStatusCodes.MaxNoOfMCPDriversExceeded && e.Code != CloseStatusCodes.DriverTypeNotAllowed) {
                     // Only drivers that IsTestDriver accepts release the app they were attached
                     // to.
@@ -467,6 +467,36 @@ namespace Nornenor.AltTester.Server {
         protected override void OnMessage(AltServerWebSocketSharp.MessageEventArgs e) {
             // This forwards the raw bytes rather than the text, unlike the other handlers.
             Server.OnMessage(this, e.RawData);
+        }
+    }
+
+    public class LiveUpdateDriverWebSocketHandler : DriverWebSocketHandler {
+        /// <summary>
+        /// A live-update viewer attaches to the app that matches its tags and is fed by that app's
+        /// live-update connection. The test-driver limits and the open flag of
+        /// DriverWebSocketHandler do not apply to it.
+        /// </summary>
+        protected override void OnOpen() {
+            this.ClosedWasCalled = false;
+            AltServer.Logger($"Driver #{this.DriverDetails.DriverId} trying to connect for live update to app: {this.DriverDetails.ToStringSeparateWithApostrophe()}.");
+            this.DriverDetails.AppIdToWhichIsConnected = this.Server.WebSocketHandlerLocal.GetMatchingAppCommunication(this);
+            if (!this.Server.OnConnect(this)) {
+                Close(CloseStatusCodes.NoAppConnected, $"No {this.DriverDetails.ToStringSeparateWithApostrophe()} app connected.");
+                return;
+            }
+            AltServer.Logger($"Driver #{this.DriverDetails.DriverId} connected for live update to app: {this.DriverDetails.AppIdToWhichIsConnected}.");
+        }
+
+        protected override void OnClose(CloseEventArgs e) {
+            this.ClosedWasCalled = true;
+            if (!this.Server.OnDisconnect(this)) {
+                AltServer.Logger($"Driver #{this.DriverDetails.DriverId} for live update was not successfully unregistered");
+            }
+            AltServer.Logger($"Driver #{this.DriverDetails.DriverId} disconnected from live update because: {e.Code}-{e.Reason}.");
+        }
+
+        protected override void OnMessage(AltServerWebSocketSharp.MessageEventArgs e) {
+            Server.OnMessage(this, e.Data);
         }
     }
 }

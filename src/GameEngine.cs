@@ -1,0 +1,10 @@
+namespace Nornenor.AltTester.Server
+{
+    public enum GameEngine
+    {
+        UNKNOWN,
+        UNITY,
+        UNREAL,
+        ALL
+    }
+}

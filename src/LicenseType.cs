@@ -1,0 +1,10 @@
+namespace Nornenor.AltTester.Server
+{
+    public enum LicenseType
+    {
+        NONE,
+        FREEMIUM,
+        PREMIUM,
+        ENTERPRISE
+    }
+}

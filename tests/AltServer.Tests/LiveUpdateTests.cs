@@ -1,0 +1,50 @@
+using System.Net.WebSockets;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace AltServerTests
+{
+    public class LiveUpdateTests : ServerTest
+    {
+        [Fact]
+        public async Task ViewerAndLiveUpdateAppExchangeFramesAndText()
+        {
+            Start();
+            var (_, appId) = await ConnectApp("appName=Game");
+            TestClient stream = await Connect($"/altws/live-update/app?appName=Game&appId={appId}");
+            await WaitUntil(() => Server.LiveUpdateAppHandlersCount == 1);
+            TestClient viewer = await Connect($"/altws/live-update?appId={appId}&driverType=Desktop");
+
+            await viewer.Send("Start");
+            Assert.Equal("Start", (await stream.Next()).Text);
+            byte[] frame = { 0, 1, 2, 255, 254 };
+            await stream.SendBytes(frame);
+            TestClient.Frame received = await viewer.Next();
+            Assert.Equal(WebSocketMessageType.Binary, received.Type);
+            Assert.Equal(frame, received.Data);
+
+            await viewer.Close();
+            Assert.Equal("Stop", (await stream.Next()).Text);
+        }
+
+        [Fact]
+        public async Task CommunityLimitOldPrefixAndViewerWithoutApp()
+        {
+            Start();
+            var (_, appId) = await ConnectApp("appName=Game");
+            TestClient stream = await Connect($"/altws/live-update/app?appName=Game&appId={appId}");
+            await WaitUntil(() => Server.LiveUpdateAppHandlersCount == 1);
+            Assert.Equal(4004, await (await Connect("/altws/live-update/app?appName=Game&appId=other")).ExpectClose());
+
+            await stream.Close();
+            await WaitUntil(() => Server.LiveUpdateAppHandlersCount == 0);
+            TestClient old = await Connect("/altws/live-update/app?appName=Game&appId=gone");
+            await WaitUntil(() => Server.WebSocketHandlerLocal.GetLiveUpdateAppHandler("Oldgone") != null);
+            TestClient viewer = await Connect($"/altws/live-update?appId={appId}&driverType=Desktop");
+            await viewer.Send("Start");
+            Assert.Equal("Start", (await old.Next()).Text);
+
+            Assert.Equal(4001, await (await Connect("/altws/live-update?appId=none&driverType=Desktop")).ExpectClose());
+        }
+    }
+}
