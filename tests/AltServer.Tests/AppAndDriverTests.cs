@@ -49,6 +49,7 @@ namespace AltServerTests
             await driver.Expect("driverRegistered");
             JObject connected = await app.Expect("DriverConnectedNotification");
             Assert.Equal(new[] { 1 }, driversConnected);
+            Assert.Equal(4001, await (await Connect("/altws?appName=game&driverType=python")).ExpectClose());
 
             TestClient cli = await Connect("/altws?appName=game&driverType=CLI");
             await cli.Expect("driverRegistered");

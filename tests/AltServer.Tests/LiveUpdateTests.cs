@@ -6,13 +6,19 @@ namespace AltServerTests
 {
     public class LiveUpdateTests : ServerTest
     {
-        [Fact]
-        public async Task ViewerAndLiveUpdateAppExchangeFramesAndText()
+        private async Task<(string AppId, TestClient Stream)> AppWithLiveUpdate()
         {
             Start();
             var (_, appId) = await ConnectApp("appName=Game");
             TestClient stream = await Connect($"/altws/live-update/app?appName=Game&appId={appId}");
             await WaitUntil(() => Server.LiveUpdateAppHandlersCount == 1);
+            return (appId, stream);
+        }
+
+        [Fact]
+        public async Task ViewerAndLiveUpdateAppExchangeFramesAndText()
+        {
+            var (appId, stream) = await AppWithLiveUpdate();
             TestClient viewer = await Connect($"/altws/live-update?appId={appId}&driverType=Desktop");
 
             await viewer.Send("Start");
@@ -30,10 +36,7 @@ namespace AltServerTests
         [Fact]
         public async Task CommunityLimitOldPrefixAndViewerWithoutApp()
         {
-            Start();
-            var (_, appId) = await ConnectApp("appName=Game");
-            TestClient stream = await Connect($"/altws/live-update/app?appName=Game&appId={appId}");
-            await WaitUntil(() => Server.LiveUpdateAppHandlersCount == 1);
+            var (appId, stream) = await AppWithLiveUpdate();
             Assert.Equal(4004, await (await Connect("/altws/live-update/app?appName=Game&appId=other")).ExpectClose());
 
             await stream.Close();
