@@ -59,7 +59,7 @@ namespace AltServerWebSocketSharp.Server
         {
             lock (_sendLock)
             {
-                if (_closing != null || _socket.State != WebSocketState.Open)
+                if (!IsAlive)
                 {
                     return;
                 }
@@ -155,7 +155,7 @@ namespace AltServerWebSocketSharp.Server
         {
             lock (_sendLock)
             {
-                if (_closing != null || _socket.State != WebSocketState.Open)
+                if (!IsAlive)
                 {
                     throw new InvalidOperationException($"Connection {ID} is not open.");
                 }
