@@ -462,19 +462,28 @@ namespace Nornenor.AltTester.Server
                 throw new InvalidOperationException("Same driver instance already registered.");
             }
 
-            driverHandlers.Add(driverWebSocketHandler);
+            lock (driverHandlers)
+            {
+                driverHandlers.Add(driverWebSocketHandler);
+            }
             _webSocketHandlerLocal.NotifyAppThatDriverConnected(driverWebSocketHandler);
             string driverType = driverWebSocketHandler.DriverDetails.DriverType.Split('_')[0].ToLowerInvariant();
 
             if (driverType.Equals("mcp"))
             {
-                _connectedMCPDriversIDs.Add(driverWebSocketHandler.DriverDetails.DriverId);
-                Logger($"MCP Driver connected. Current MCP drivers connected: {_connectedMCPDriversIDs.Count}");
+                lock (_connectedMCPDriversIDs)
+                {
+                    _connectedMCPDriversIDs.Add(driverWebSocketHandler.DriverDetails.DriverId);
+                    Logger($"MCP Driver connected. Current MCP drivers connected: {_connectedMCPDriversIDs.Count}");
+                }
             }
             if (driverType.Equals("cli"))
             {
-                _connectedCLIDriversIDs.Add(driverWebSocketHandler.DriverDetails.DriverId);
-                Logger($"CLI Driver connected. Current CLI drivers connected: {_connectedCLIDriversIDs.Count}");
+                lock (_connectedCLIDriversIDs)
+                {
+                    _connectedCLIDriversIDs.Add(driverWebSocketHandler.DriverDetails.DriverId);
+                    Logger($"CLI Driver connected. Current CLI drivers connected: {_connectedCLIDriversIDs.Count}");
+                }
             }
             if (!driverType.Equals("desktop") && !driverType.Equals("mcp") && !driverType.Equals("cli"))
             {
@@ -528,7 +537,10 @@ namespace Nornenor.AltTester.Server
                 throw new InvalidOperationException("Same driver instance already registered.");
             }
 
-            liveUpdateDriverHandlers.Add(driverWebSocketHandler);
+            lock (liveUpdateDriverHandlers)
+            {
+                liveUpdateDriverHandlers.Add(driverWebSocketHandler);
+            }
             if (!driverWebSocketHandler.DriverDetails.DriverType.Equals("Desktop"))
             {
                 _webSocketHandlerLocal.SetAppOccupied(driverWebSocketHandler.DriverDetails.AppIdToWhichIsConnected);
@@ -594,16 +606,26 @@ namespace Nornenor.AltTester.Server
 
             if (driverWebSocketHandler.IsMcpDriver())
             {
-                _connectedMCPDriversIDs.Remove(driverWebSocketHandler.DriverDetails.DriverId);
-                Logger($"MCP Driver disconnected. Current MCP drivers connected: {_connectedMCPDriversIDs.Count}");
+                lock (_connectedMCPDriversIDs)
+                {
+                    _connectedMCPDriversIDs.Remove(driverWebSocketHandler.DriverDetails.DriverId);
+                    Logger($"MCP Driver disconnected. Current MCP drivers connected: {_connectedMCPDriversIDs.Count}");
+                }
             }
             if (driverWebSocketHandler.IsCLIDriver())
             {
-                _connectedCLIDriversIDs.Remove(driverWebSocketHandler.DriverDetails.DriverId);
-                Logger($"CLI Driver disconnected. Current CLI drivers connected: {_connectedCLIDriversIDs.Count}");
+                lock (_connectedCLIDriversIDs)
+                {
+                    _connectedCLIDriversIDs.Remove(driverWebSocketHandler.DriverDetails.DriverId);
+                    Logger($"CLI Driver disconnected. Current CLI drivers connected: {_connectedCLIDriversIDs.Count}");
+                }
             }
-            return _webSocketHandlerLocal.GetDriverHandlers(driverWebSocketHandler.DriverDetails.AppIdToWhichIsConnected).
-                Remove(driverWebSocketHandler);
+            List<DriverWebSocketHandler> driverHandlers =
+                _webSocketHandlerLocal.GetDriverHandlers(driverWebSocketHandler.DriverDetails.AppIdToWhichIsConnected);
+            lock (driverHandlers)
+            {
+                return driverHandlers.Remove(driverWebSocketHandler);
+            }
         }
 
         public bool OnDisconnect(LiveUpdateAppWebSocketHandler appWebSocketHandler)
@@ -630,7 +652,7 @@ namespace Nornenor.AltTester.Server
 
             if (!driverWebSocketHandler.DriverDetails.DriverType.Equals("Desktop"))
             {
-                _webSocketHandlerLocal.SetLiveUpdateAppFree(driverWebSocketHandler.DriverDetails.AppIdToWhichIsConnected);
+                _webSocketHandlerLocal.SetAppFree(driverWebSocketHandler.DriverDetails.AppIdToWhichIsConnected);
             }
 
             OnMessage(driverWebSocketHandler, "Stop");
@@ -640,7 +662,10 @@ namespace Nornenor.AltTester.Server
             {
                 return true;
             }
-            return liveUpdateDriverHandlers.Remove(driverWebSocketHandler);
+            lock (liveUpdateDriverHandlers)
+            {
+                return liveUpdateDriverHandlers.Remove(driverWebSocketHandler);
+            }
         }
 
         public void OnDisconnect(DesktopWebSocketHandler desktopWebSocketHandler)
@@ -675,7 +700,13 @@ namespace Nornenor.AltTester.Server
             }
 
 
-            foreach (var driverWebSocketHandler in _webSocketHandlerLocal.GetDriverHandlers(appWebSocketHandler.AppDetails.Tags.AppId))
+            List<DriverWebSocketHandler> driverHandlers = _webSocketHandlerLocal.GetDriverHandlers(appWebSocketHandler.AppDetails.Tags.AppId);
+            DriverWebSocketHandler[] driverHandlersCopy;
+            lock (driverHandlers)
+            {
+                driverHandlersCopy = driverHandlers.ToArray();
+            }
+            foreach (var driverWebSocketHandler in driverHandlersCopy)
             {
                 if (isNotification || driverWebSocketHandler.ID == driverId)
                 {
@@ -861,7 +892,13 @@ namespace Nornenor.AltTester.Server
         public void OnMessage(LiveUpdateAppWebSocketHandler appWsHandler, byte[] message)
         {
 
-            foreach (var driverWebSocketHandler in _webSocketHandlerLocal.GetLiveUpdateDriverHandlers(appWsHandler.AppDetails.Tags.AppId))
+            List<LiveUpdateDriverWebSocketHandler> liveUpdateDriverHandlers = _webSocketHandlerLocal.GetLiveUpdateDriverHandlers(appWsHandler.AppDetails.Tags.AppId);
+            LiveUpdateDriverWebSocketHandler[] liveUpdateDriverHandlersCopy;
+            lock (liveUpdateDriverHandlers)
+            {
+                liveUpdateDriverHandlersCopy = liveUpdateDriverHandlers.ToArray();
+            }
+            foreach (var driverWebSocketHandler in liveUpdateDriverHandlersCopy)
             {
                 if (!driverWebSocketHandler.ClosedWasCalled)
                 {

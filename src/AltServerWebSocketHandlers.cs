@@ -118,7 +118,9 @@ namespace Nornenor.AltTester.Server {
 
         protected override void OnClose(CloseEventArgs e) {
             this.ClosedWasCalled = true;
-            _currentlyConnectedApps--;
+            lock(_isOpenUsed){
+                _currentlyConnectedApps--;
+            }
             AltServer.Logger($"App {this._appDetails.ToStringSeparateWithApostrophe()} disconnected.");
             AltServer.Logger($"{_currentlyConnectedApps}/{this.Server.MaxNoOfConnections} app connections active");
             if (!this.Server.OnDisconnect(this)) {
@@ -157,12 +159,9 @@ namespace Nornenor.AltTester.Server {
     public class GetAppsConnectedWebSocketHandler : DesktopWebSocketHandler {
         protected override void OnOpen() {
             base.OnOpen();
-            Server.OnConnect((DesktopWebSocketHandler)this);
-            SendDriverRegistrationNotification();
         }
 
         protected override void OnClose(CloseEventArgs e) {
-            Server.OnDisconnect((DesktopWebSocketHandler)this);
             base.OnClose(e);
         }
 
@@ -190,6 +189,7 @@ namespace Nornenor.AltTester.Server {
 
         private static object lockOnClose = new object();
         private static bool isOpenUsed = false;
+        private static object lockOnOpen = new object();
         protected override void OnOpen() {
              try {
 
@@ -200,12 +200,14 @@ namespace Nornenor.AltTester.Server {
                 // between here and registration, any other driver is closed with 4007. Every exit
                 // after it is set must clear it again, including the limit and exception paths, or
                 // all later drivers are refused.
-                if(isOpenUsed) {
-                    Close(CloseStatusCodes.MultipleDriverTryingToConnect, "Another driver is trying to connect.");
-                    return;
-                }
+                lock (lockOnOpen) {
+                    if(isOpenUsed) {
+                        Close(CloseStatusCodes.MultipleDriverTryingToConnect, "Another driver is trying to connect.");
+                        return;
+                    }
 
-                isOpenUsed = true;
+                    isOpenUsed = true;
+                }
 
                 // Null means no connected app matched the driver's tags. The app is matched before
                 // the limits are checked, so a driver with no matching app gets 4001 even when a

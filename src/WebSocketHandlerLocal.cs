@@ -82,11 +82,6 @@ namespace Nornenor.AltTester.Server
             SetOccupied(GetAppHandler(appId), false);
         }
 
-        public void SetLiveUpdateAppFree(string appId)
-        {
-            SetOccupied(GetLiveUpdateAppHandler(appId), false);
-        }
-
         private static void SetOccupied(AppWebSocketHandler appHandler, bool isOccupied)
         {
             if (appHandler != null)

@@ -31,6 +31,11 @@ namespace AltServerTests
 
             await viewer.Close();
             Assert.Equal("Stop", (await stream.Next()).Text);
+
+            // A viewer of another type occupies the app while it watches, and frees it when it leaves.
+            await (await Connect($"/altws/live-update?appId={appId}")).Close();
+            Assert.Equal("Stop", (await stream.Next()).Text);
+            await (await Connect($"/altws?appId={appId}")).Expect("driverRegistered");
         }
 
         [Fact]
