@@ -673,6 +673,15 @@ namespace Nornenor.AltTester.Server
             _desktopWebSocketHandlers.Remove(desktopWebSocketHandler);
         }
 
+        // The driver lists are changed under their own lock by the connecting and closing threads.
+        private static T[] CopyUnderLock<T>(List<T> handlers)
+        {
+            lock (handlers)
+            {
+                return handlers.ToArray();
+            }
+        }
+
         public void OnMessage(AppWebSocketHandler appWebSocketHandler, string message)
         {
             JObject data = JObject.Parse(message);
@@ -700,13 +709,7 @@ namespace Nornenor.AltTester.Server
             }
 
 
-            List<DriverWebSocketHandler> driverHandlers = _webSocketHandlerLocal.GetDriverHandlers(appWebSocketHandler.AppDetails.Tags.AppId);
-            DriverWebSocketHandler[] driverHandlersCopy;
-            lock (driverHandlers)
-            {
-                driverHandlersCopy = driverHandlers.ToArray();
-            }
-            foreach (var driverWebSocketHandler in driverHandlersCopy)
+            foreach (var driverWebSocketHandler in CopyUnderLock(_webSocketHandlerLocal.GetDriverHandlers(appWebSocketHandler.AppDetails.Tags.AppId)))
             {
                 if (isNotification || driverWebSocketHandler.ID == driverId)
                 {
@@ -892,13 +895,7 @@ namespace Nornenor.AltTester.Server
         public void OnMessage(LiveUpdateAppWebSocketHandler appWsHandler, byte[] message)
         {
 
-            List<LiveUpdateDriverWebSocketHandler> liveUpdateDriverHandlers = _webSocketHandlerLocal.GetLiveUpdateDriverHandlers(appWsHandler.AppDetails.Tags.AppId);
-            LiveUpdateDriverWebSocketHandler[] liveUpdateDriverHandlersCopy;
-            lock (liveUpdateDriverHandlers)
-            {
-                liveUpdateDriverHandlersCopy = liveUpdateDriverHandlers.ToArray();
-            }
-            foreach (var driverWebSocketHandler in liveUpdateDriverHandlersCopy)
+            foreach (var driverWebSocketHandler in CopyUnderLock(_webSocketHandlerLocal.GetLiveUpdateDriverHandlers(appWsHandler.AppDetails.Tags.AppId)))
             {
                 if (!driverWebSocketHandler.ClosedWasCalled)
                 {
