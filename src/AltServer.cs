@@ -602,7 +602,7 @@ namespace Nornenor.AltTester.Server
 
             Logger("Unregister Driver " + driverWebSocketHandler.DriverDetails.DriverId +
                 " from " + driverWebSocketHandler.DriverDetails.AppIdToWhichIsConnected);
-            _webSocketHandlerLocal.RemoveDriverConected(driverWebSocketHandler.DriverDetails.DriverId);
+            _webSocketHandlerLocal.RemoveDriverConnected(driverWebSocketHandler.DriverDetails.DriverId);
 
             if (driverWebSocketHandler.IsMcpDriver())
             {
@@ -843,9 +843,9 @@ namespace Nornenor.AltTester.Server
             var xpathCamera = data["cameraPath"].Value<string>();
             try
             {
-                List<Utils.BoundCondition> objectBindCondgitionDictionary = new Utils.PathSelector(xpathObject).BoundConditions;
+                List<Utils.BoundCondition> objectConditions = new Utils.PathSelector(xpathObject).BoundConditions;
                 if (xpathCamera.Equals("//") || xpathCamera.Equals("")) { xpathCamera = "//*"; }
-                List<Utils.BoundCondition> cameraConditionParser = new Utils.PathSelector(xpathCamera).BoundConditions;
+                List<Utils.BoundCondition> cameraConditions = new Utils.PathSelector(xpathCamera).BoundConditions;
                 data.Remove("cameraBy");
                 data.Remove("path");
                 data.Remove("cameraPath");
@@ -865,8 +865,8 @@ namespace Nornenor.AltTester.Server
                 {
                     data["commandName"] = "gameGetAllLoadedScenesAndObjects";
                 }
-                data.Add("objectConditions", JToken.FromObject(objectBindCondgitionDictionary));
-                data.Add("cameraConditions", JToken.FromObject(cameraConditionParser));
+                data.Add("objectConditions", JToken.FromObject(objectConditions));
+                data.Add("cameraConditions", JToken.FromObject(cameraConditions));
                 return true;
             }
             catch (Exception e)

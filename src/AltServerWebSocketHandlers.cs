@@ -32,13 +32,13 @@ namespace Nornenor.AltTester.Server {
         }
 
         protected void SendDriverRegistrationNotification() {
-            Message driverRegsitrationMessage = new Message{
+            Message driverRegistrationMessage = new Message{
                 isNotification = true,
                 commandName = "driverRegistered",
                 driverId = null
             };
 
-            Send(JsonConvert.SerializeObject(driverRegsitrationMessage));
+            Send(JsonConvert.SerializeObject(driverRegistrationMessage));
         }
     }
 
@@ -49,7 +49,7 @@ namespace Nornenor.AltTester.Server {
         public AppDetails AppDetails {
             get { return _appDetails; }
         }
-        private static readonly object  _isOpenUsed = new object();
+        private static readonly object  _lockOnOpen = new object();
         private static int _currentlyConnectedApps = 0;
 
         public void Init(AltServer server, AppDetails appDetails) {
@@ -66,7 +66,7 @@ namespace Nornenor.AltTester.Server {
         protected override void OnOpen() {
                 // The static lock makes the limit check and registration atomic across connecting
                 // apps, so two apps cannot both pass a check that only one fits.
-                lock(_isOpenUsed){
+                lock(_lockOnOpen){
                     // The counter goes up before the limit check, so rejected apps are counted
                     // too. OnClose decrements it again.
                     _currentlyConnectedApps++;
@@ -118,7 +118,7 @@ namespace Nornenor.AltTester.Server {
 
         protected override void OnClose(CloseEventArgs e) {
             this.ClosedWasCalled = true;
-            lock(_isOpenUsed){
+            lock(_lockOnOpen){
                 _currentlyConnectedApps--;
             }
             AltServer.Logger($"App {this._appDetails.ToStringSeparateWithApostrophe()} disconnected.");
@@ -248,14 +248,14 @@ namespace Nornenor.AltTester.Server {
 
         private void SendDriverRegistrationConfirmation()
         {
-            Message driverRegsitrationMessage = new Message{
+            Message driverRegistrationMessage = new Message{
                 isNotification = false,
                 commandName = "driverConnected",
                 driverId = _driverDetails.DriverId
             };
 
             AltServer.Logger($"Sending driver registration confirmation to driver #{_driverDetails.DriverId} for app: {_driverDetails.AppIdToWhichIsConnected}.");
-            Send(JsonConvert.SerializeObject(driverRegsitrationMessage));
+            Send(JsonConvert.SerializeObject(driverRegistrationMessage));
         }
 
         private bool IsDriverLimitsExceeded() {
@@ -428,10 +428,10 @@ namespace Nornenor.AltTester.Server {
         /// This lock is separate from the one regular apps use, so live-update opens never wait on
         /// them. This handler also leaves the regular connected-app counter untouched.
         /// </summary>
-        private static readonly object  _isOpenUsed = new object();
+        private static readonly object  _lockOnOpen = new object();
 
         protected override void OnOpen() {
-            lock(_isOpenUsed){
+            lock(_lockOnOpen){
                 this.OnOpenAppLogic();
             }
         }

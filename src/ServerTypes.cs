@@ -230,10 +230,10 @@ namespace Nornenor.AltTester.Server {
         public GameEngine GameEngine { get; set; }
 
         public AppDetails(string name = "unknown", string platform = "unknown",
-        string platformVersion = "unknown", string deviceInstanceId = "unknown", string appId = "unknown", string[] sDKType = null, bool isOccupied = false, GameEngine gameEngine = GameEngine.UNKNOWN) {
+        string platformVersion = "unknown", string deviceInstanceId = "unknown", string appId = "unknown", string[] capabilityTags = null, bool isOccupied = false, GameEngine gameEngine = GameEngine.UNKNOWN) {
             this.Tags = new Tags(name,  platform, platformVersion, deviceInstanceId, appId);
             this.IsOccupied = isOccupied;
-            this.CapabilityTags = sDKType;
+            this.CapabilityTags = capabilityTags;
             this.GameEngine = gameEngine;
         }
 

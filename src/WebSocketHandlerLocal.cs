@@ -114,7 +114,7 @@ namespace Nornenor.AltTester.Server
             return null;
         }
 
-        public void RemoveDriverConected(string driverId)
+        public void RemoveDriverConnected(string driverId)
         {
             lock (_server._connectedDriversIDs)
             {
