@@ -584,8 +584,7 @@ namespace Nornenor.AltTester.Server
                 // App was already closed
                 return true;
             }
-            AppWebSocketHandler unused;
-            return _appWsHandlers.TryRemove(appWebSocketHandler.AppDetails.Tags.AppId, out unused);
+            return _appWsHandlers.TryRemove(appWebSocketHandler.AppDetails.Tags.AppId, out _);
         }
 
         public bool OnDisconnect(DriverWebSocketHandler driverWebSocketHandler)
@@ -640,10 +639,8 @@ namespace Nornenor.AltTester.Server
                 // App was already closed
                 return true;
             }
-            List<LiveUpdateDriverWebSocketHandler> unused1;
-            _liveUpdateDriverWsHandlers.TryRemove(appWebSocketHandler.AppDetails.Tags.AppId, out unused1);
-            LiveUpdateAppWebSocketHandler unused2;
-            return _liveUpdateAppWsHandlers.TryRemove(appWebSocketHandler.AppDetails.Tags.AppId, out unused2);
+            _liveUpdateDriverWsHandlers.TryRemove(appWebSocketHandler.AppDetails.Tags.AppId, out _);
+            return _liveUpdateAppWsHandlers.TryRemove(appWebSocketHandler.AppDetails.Tags.AppId, out _);
         }
 
         public bool OnDisconnect(LiveUpdateDriverWebSocketHandler driverWebSocketHandler)

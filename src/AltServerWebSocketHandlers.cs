@@ -166,7 +166,7 @@ namespace Nornenor.AltTester.Server {
         }
 
         protected override void OnMessage(AltServerWebSocketSharp.MessageEventArgs e) {
-            Server.OnMessage((DesktopWebSocketHandler)this, e.Data);
+            Server.OnMessage(this, e.Data);
         }
     }
 
